@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 using static Crm.Tests.Host;
 
@@ -5,20 +6,78 @@ namespace Crm.Tests
 {
     public class LeadTests
     {
+        private static (long Campaign, long WeChat) Links()
+        {
+            return (Save("CRM_MarketActivity", "{}"), Save("CRM_WeiXinMarketing", "{}"));
+        }
+
+        private static object Count(string table, long id, string column = "FPOTENTIALCLUECOUNT")
+        {
+            return Row(table, "FID", id)[column];
+        }
+
         [Fact]
         public void SavingALeadMovesItsCountFromTheOldCampaignToTheNewOne()
         {
-            long a = Save("CRM_MarketActivity", "{}"), b = Save("CRM_MarketActivity", "{}");
-            long wa = Save("CRM_WeiXinMarketing", "{}"), wb = Save("CRM_WeiXinMarketing", "{}");
+            var (a, wa) = Links();
+            var (b, wb) = Links();
             long lead = Save("CRM_Clue", $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}}""");
-            Assert.Equal(1, Row("T_CRM_MarketActivity", "FID", a)["FPOTENTIALCLUECOUNT"]);
+            Assert.Equal(1, Count("T_CRM_MarketActivity", a));
 
             Save("CRM_Clue", $$"""{"Id": {{lead}}, "FMARACTIVITYID_Id": {{b}}, "FWEIXINMARKETINGID_Id": {{wb}}}""");
 
-            Assert.Equal(0, Row("T_CRM_MarketActivity", "FID", a)["FPOTENTIALCLUECOUNT"]);
-            Assert.Equal(1, Row("T_CRM_MarketActivity", "FID", b)["FPOTENTIALCLUECOUNT"]);
-            Assert.Equal(0, Row("T_CRM_WeiXinMarketing", "FID", wa)["FPOTENTIALCLUECOUNT"]);
-            Assert.Equal(1, Row("T_CRM_WeiXinMarketing", "FID", wb)["FPOTENTIALCLUECOUNT"]);
+            Assert.Equal(0, Count("T_CRM_MarketActivity", a));
+            Assert.Equal(1, Count("T_CRM_MarketActivity", b));
+            Assert.Equal(0, Count("T_CRM_WeiXinMarketing", wa));
+            Assert.Equal(1, Count("T_CRM_WeiXinMarketing", wb));
+        }
+
+        [Fact]
+        public void DeletedLeadsNoLongerCountOnTheirCampaign()
+        {
+            var (a, wa) = Links();
+            string lead = $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}}""";
+            long first = Save("CRM_Clue", lead), second = Save("CRM_Clue", lead);
+            Assert.Equal(2, Count("T_CRM_MarketActivity", a));
+
+            Assert.True(Run("CRM_Clue", "Delete", first).IsSuccess);
+
+            Assert.Equal(1, Count("T_CRM_MarketActivity", a));
+            Assert.Equal(1, Count("T_CRM_WeiXinMarketing", wa));
+            Assert.Empty(Rows("SELECT FID FROM T_CRM_CLUE WHERE FID=$1", first));
+        }
+
+        [Fact]
+        public void SavingAnOpportunityMovesItsCountAndAmounts()
+        {
+            var (a, wa) = Links();
+            var (b, wb) = Links();
+            long moved = Save("CRM_Opportunity", $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}, "FESTIMATEINCOME": 100, "FWINAMOUNT": 40}""");
+            Save("CRM_Opportunity", $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}, "FESTIMATEINCOME": 50, "FWINAMOUNT": 10}""");
+            Assert.Equal(150m, Count("T_CRM_MarketActivity", a, "FFORCASTDEALAMOUNT"));
+
+            Save("CRM_Opportunity", $$"""{"Id": {{moved}}, "FMARACTIVITYID_Id": {{b}}, "FWEIXINMARKETINGID_Id": {{wb}}}""");
+
+            Assert.Equal(1, Count("T_CRM_MarketActivity", a, "FPOTENTIALOPPCOUNT"));
+            Assert.Equal(50m, Count("T_CRM_MarketActivity", a, "FFORCASTDEALAMOUNT"));
+            Assert.Equal(10m, Count("T_CRM_MarketActivity", a, "FACTDEALAMOUNT"));
+            Assert.Equal(1, Count("T_CRM_WeiXinMarketing", wb, "FPOTENTIALOPPCOUNT"));
+            Assert.Equal(100m, Count("T_CRM_WeiXinMarketing", wb, "FFORCASTDEALAMOUNT"));
+            Assert.Equal(40m, Count("T_CRM_WeiXinMarketing", wb, "FACTDEALAMOUNT"));
+        }
+
+        [Fact]
+        public void DeletingTheLastOpportunityLeavesNoCountAndNoAmounts()
+        {
+            var (a, wa) = Links();
+            long opportunity = Save("CRM_Opportunity", $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}, "FESTIMATEINCOME": 100, "FWINAMOUNT": 40}""");
+            Assert.Equal(1, Count("T_CRM_MarketActivity", a, "FPOTENTIALOPPCOUNT"));
+
+            Assert.True(Run("CRM_Opportunity", "Delete", opportunity).IsSuccess);
+
+            Assert.Equal(0, Count("T_CRM_MarketActivity", a, "FPOTENTIALOPPCOUNT"));
+            Assert.Equal(DBNull.Value, Count("T_CRM_MarketActivity", a, "FFORCASTDEALAMOUNT"));
+            Assert.Equal(DBNull.Value, Count("T_CRM_WeiXinMarketing", wa, "FACTDEALAMOUNT"));
         }
     }
 }

@@ -220,18 +220,9 @@ namespace Kingdee.BOS.App.Data
             ExecuteBatch(ctx, param.DeleteCommands().ToList());
         }
 
-        internal static DataTable Query(Context ctx, string sql, List<SqlParam> param)
+        private static DataTable Query(Context ctx, string sql, List<SqlParam> param)
         {
-            return InTransaction(ctx, () =>
-            {
-                using (var cmd = Command(ctx, sql, param, 0))
-                using (var reader = cmd.ExecuteReader())
-                {
-                    var table = new DataTable();
-                    table.Load(reader);
-                    return table;
-                }
-            });
+            return InTransaction(ctx, () => Read(Command(ctx, sql, param, 0)));
         }
 
         /// <summary>The stand-in's own SQL, with positional parameters ($1, $2...) typed by their values.</summary>
@@ -239,20 +230,24 @@ namespace Kingdee.BOS.App.Data
         {
             return InTransaction(ctx, () =>
             {
-                using (var cmd = new NpgsqlCommand(sql, ctx.Connection, ctx.Transaction))
+                var cmd = new NpgsqlCommand(sql, ctx.Connection, ctx.Transaction);
+                foreach (object value in values)
                 {
-                    foreach (object value in values)
-                    {
-                        cmd.Parameters.Add(new NpgsqlParameter { Value = value is DateTime time ? DateTime.SpecifyKind(time, DateTimeKind.Unspecified) : value ?? DBNull.Value });
-                    }
-                    using (var reader = cmd.ExecuteReader())
-                    {
-                        var table = new DataTable();
-                        table.Load(reader);
-                        return table;
-                    }
+                    cmd.Parameters.Add(new NpgsqlParameter { Value = value is DateTime time ? DateTime.SpecifyKind(time, DateTimeKind.Unspecified) : value ?? DBNull.Value });
                 }
+                return Read(cmd);
             });
+        }
+
+        private static DataTable Read(NpgsqlCommand cmd)
+        {
+            using (cmd)
+            using (var reader = cmd.ExecuteReader())
+            {
+                var table = new DataTable();
+                table.Load(reader);
+                return table;
+            }
         }
 
         private static NpgsqlCommand Command(Context ctx, string sql, List<SqlParam> param, int timeout)

@@ -25,10 +25,7 @@ namespace Kingdee.BOS
         public KDException(string code, string message)
             : base(message)
         {
-            Code = code;
         }
-
-        public string Code { get; }
     }
 
     public enum SubSystemType { SCM, CRM }
@@ -138,9 +135,9 @@ namespace Kingdee.BOS.App
     }
 
     /// <summary>Bills in the tables that forms.xml names.</summary>
-    public static class BillStore
+    internal static class BillStore
     {
-        internal static DynamicObject[] Load(Context ctx, object[] ids, DynamicObjectType type)
+        public static DynamicObject[] Load(Context ctx, object[] ids, DynamicObjectType type)
         {
             var bills = new List<DynamicObject>();
             foreach (object id in ids)
@@ -196,7 +193,7 @@ namespace Kingdee.BOS.App
             }
         }
 
-        internal static void Save(Context ctx, DynamicObjectType type, DynamicObject obj, long parentId)
+        public static void Save(Context ctx, DynamicObjectType type, DynamicObject obj, long parentId)
         {
             long id = Convert.ToInt64(obj["Id"]);
             bool isNew = id == 0;
@@ -234,7 +231,7 @@ namespace Kingdee.BOS.App
             }
         }
 
-        internal static void Delete(Context ctx, DynamicObjectType type, long id)
+        public static void Delete(Context ctx, DynamicObjectType type, long id)
         {
             foreach (DynamicObjectType entity in type.Entities)
             {
@@ -243,7 +240,7 @@ namespace Kingdee.BOS.App
             DBUtils.Select(ctx, $"DELETE FROM {type.Table} WHERE {type.KeyColumn}=$1", id);
         }
 
-        internal static void SetStatus(Context ctx, DynamicObjectType type, DynamicObject bill, string property, string status)
+        public static void SetStatus(Context ctx, DynamicObjectType type, DynamicObject bill, string property, string status)
         {
             bill[property] = status;
             DBUtils.Select(ctx, $"UPDATE {type.Table} SET {type.GetFieldByProperty(property).Column}=$1 WHERE {type.KeyColumn}=$2", status, bill["Id"]);

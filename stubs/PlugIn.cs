@@ -150,20 +150,10 @@ namespace Kingdee.BOS.Core.Validation
 
         public ValidationErrorInfo(string errorFieldKey, string billPKID, int dataEntityIndex, int rowIndex, string id, string message, string title)
         {
-            ErrorFieldKey = errorFieldKey;
-            BillPKID = billPKID;
-            DataEntityIndex = dataEntityIndex;
-            RowIndex = rowIndex;
-            Id = id;
             Message = message;
             Title = title;
         }
 
-        public string ErrorFieldKey { get; }
-        public string BillPKID { get; }
-        public int DataEntityIndex { get; }
-        public int RowIndex { get; }
-        public string Id { get; }
         public string Message { get; }
         public string Title { get; }
     }

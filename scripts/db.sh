@@ -26,7 +26,8 @@ case "${1:-}" in
     test)
         start
         trap 'stop "$dir"' EXIT
-        dotnet test Crm.slnx
+        dotnet build Crm.slnx
+        dotnet test Crm.slnx --no-build
         ;;
     start)
         start

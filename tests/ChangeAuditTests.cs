@@ -19,6 +19,14 @@ namespace Crm.Tests
             Rows("INSERT INTO T_PARAMETER (FORGID,FFORMID,FKEY,FVALUE) VALUES ($1,'SAL_SystemParameter','ContractChangeEffectiveAfterAudit','true')", org);
         }
 
+        /// <summary>A contract whose organisation takes changes into effect at audit, and its change order 001.</summary>
+        private static ((long Id, long[] Entries, long Material) Contract, long Change) Prepared(bool tracksBom = false)
+        {
+            var contract = Contract(tracksBom);
+            EffectiveAfterAudit(contract.Id);
+            return (contract, Save("CRM_XContract", Change(contract, "001")));
+        }
+
         private static string[] Entries(long contract)
         {
             return Rows("SELECT FQTY,FMRPCLOSESTATUS,FCHANGEFLAG,FROWID FROM T_CRM_CONTRACTENTRY WHERE FID=$1 ORDER BY FSEQ", contract)
@@ -33,9 +41,7 @@ namespace Crm.Tests
         [Fact]
         public void AuditTakesTheChangeIntoEffectOnTheContract()
         {
-            var contract = Contract();
-            EffectiveAfterAudit(contract.Id);
-            long change = Save("CRM_XContract", Change(contract, "001"));
+            var (contract, change) = Prepared();
 
             IOperationResult result = Audit(change);
 
@@ -66,9 +72,7 @@ namespace Crm.Tests
         {
             var user = new Context { UserId = 202 };
             Rows("INSERT INTO T_PARAMETER (FUSERID,FFORMID,FKEY,FVALUE) VALUES ($1,'CRM_Contract','BomMustInput','true')", user.UserId);
-            var contract = Contract(tracksBom: true);
-            EffectiveAfterAudit(contract.Id);
-            long change = Save("CRM_XContract", Change(contract, "001"));
+            var (contract, change) = Prepared(tracksBom: true);
 
             var e = Assert.Throws<KDInteractionException>(() => Audit(change, null, user));
 
@@ -106,9 +110,7 @@ namespace Crm.Tests
         [Fact]
         public void TheOptionsNotWrittenBackFieldsComeBeforeTheForms()
         {
-            var contract = Contract();
-            EffectiveAfterAudit(contract.Id);
-            long change = Save("CRM_XContract", Change(contract, "001"));
+            var (contract, change) = Prepared();
             var option = new OperateOption();
             option.SetVariableValue("TakeEffectNotWriteBackFields", new List<string> { "VersionNo" });
 
@@ -121,9 +123,7 @@ namespace Crm.Tests
         [Fact]
         public void AttachmentsAreCarriedToTheContractOnce()
         {
-            var contract = Contract();
-            EffectiveAfterAudit(contract.Id);
-            long change = Save("CRM_XContract", Change(contract, "001"));
+            var (contract, change) = Prepared();
             long addedRow = (long)Rows("SELECT FENTRYID FROM T_CRM_XCONTRACTENTRY WHERE FID=$1 AND FPKIDX=0", change)[0][0];
             Save("BOS_Attachment", $$"""{"BillType": "CRM_XContract", "InterID": {{change}}, "EntryInterID": {{addedRow}}, "AttachmentName": "a.pdf", "AttachmentSize": 10, "CreateTime": "2026-12-01T10:00:00"}""");
 

@@ -193,11 +193,11 @@ namespace Kingdee.BOS.App.Data
             });
         }
 
-        public static int Execute(Context ctx, string sql, List<SqlParam> param = null)
+        public static int Execute(Context ctx, string sql)
         {
             return InTransaction(ctx, () =>
             {
-                using (var cmd = Command(ctx, sql, param, 0))
+                using (var cmd = Command(ctx, sql, null, 0))
                 {
                     return cmd.ExecuteNonQuery();
                 }

@@ -79,7 +79,6 @@ namespace Kingdee.BOS.Core.Metadata
                     Column = (string)f.Attribute("column") ?? key,
                     FieldType = (string)f.Attribute("type") ?? "text",
                     LookUpForm = (string)f.Attribute("form"),
-                    Default = (string)f.Attribute("default"),
                 };
                 type.Fields.Add(field);
                 if (field.FieldType == "base")
@@ -92,7 +91,7 @@ namespace Kingdee.BOS.Core.Metadata
                 }
                 else
                 {
-                    type.Properties[field.PropertyName] = field.ToValue(field.Default);
+                    type.Properties[field.PropertyName] = field.ToValue((string)f.Attribute("default"));
                 }
             }
             foreach (XElement e in element.Elements("entity"))
@@ -183,7 +182,6 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
         public string FieldType { get; internal set; }
         /// <summary>The form a base-data field refers to; null keeps the id alone.</summary>
         public string LookUpForm { get; internal set; }
-        public string Default { get; internal set; }
 
         /// <summary>A value read from the database, a bill file or a plug-in, as this field holds it.</summary>
         public object ToValue(object value)

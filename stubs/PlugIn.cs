@@ -24,11 +24,7 @@ namespace Kingdee.BOS.Core
         public int DataEntityIndex { get; }
         public int RowIndex { get; }
 
-        public object this[string name]
-        {
-            get { return DataEntity[name]; }
-            set { DataEntity[name] = value; }
-        }
+        public object this[string name] => DataEntity[name];
     }
 }
 

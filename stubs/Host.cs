@@ -77,7 +77,7 @@ namespace Kingdee.BOS.App
                 plugIn.OnPreparePropertys(new PreparePropertysEventArgs());
                 plugIn.OnAddValidators(validators);
             }
-            var selectedRows = bills.Select((bill, i) => new ExtendedDataEntity(bill, i, 0)).ToArray();
+            var selectedRows = EntitiesOf(bills, "FBillHead");
             plugIns.ForEach(p => p.BeforeExecuteOperationTransaction(new BeforeExecuteOperationTransaction(selectedRows)));
 
             var validateContext = new ValidateContext(businessInfo, operation);

@@ -19,7 +19,7 @@ namespace Kingdee.BOS
 
     public class UserLocale
     {
-        public int LCID { get; set; } = 2052;
+        public int LCID { get; } = 2052;
     }
 
     /// <summary>The user's session: the database it works on, who the user is, the open transaction.</summary>
@@ -28,7 +28,7 @@ namespace Kingdee.BOS
         /// <summary>The environment variable that holds the connection string.</summary>
         public const string ConnectionVariable = "CRM_DB";
 
-        public string ConnectionString { get; set; } = Environment.GetEnvironmentVariable(ConnectionVariable);
+        public string ConnectionString { get; } = Environment.GetEnvironmentVariable(ConnectionVariable);
 
         public DatabaseType DatabaseType { get; } = DatabaseType.MS_SQL_Server;
 
@@ -114,7 +114,7 @@ namespace Kingdee.BOS.App.Data
         /// Runs work on the context's open transaction; without one, opens a connection and a
         /// transaction of its own, kept on the context while work runs, so that calls inside join it.
         /// </summary>
-        public static T InTransaction<T>(Context ctx, Func<T> work)
+        internal static T InTransaction<T>(Context ctx, Func<T> work)
         {
             if (ctx.Connection != null)
             {
@@ -142,7 +142,7 @@ namespace Kingdee.BOS.App.Data
             }
         }
 
-        public static void InTransaction(Context ctx, Action work)
+        internal static void InTransaction(Context ctx, Action work)
         {
             InTransaction(ctx, () => { work(); return 0; });
         }

@@ -14,7 +14,8 @@ namespace Kingdee.BOS.App
         /// <summary>
         /// One bill or an array. Keys are property names, an entity is an array of rows, base data
         /// is given by P_Id. A bill with an Id is loaded and the values are set over it; an entity
-        /// given replaces its rows, rows with an Id keep it.
+        /// given replaces its rows, rows with an Id keep it. A new bill has the row of each
+        /// single-row entity, and the first row given fills it.
         /// </summary>
         public static DynamicObject[] Read(Context ctx, DynamicObjectType type, string json)
         {
@@ -27,6 +28,10 @@ namespace Kingdee.BOS.App
                     ? new DynamicObject(type)
                     : BusinessDataServiceHelper.Load(ctx, new object[] { id }, type).FirstOrDefault()
                         ?? throw new KDException("", $"{type.FormId} {id} not found");
+                foreach (DynamicObjectType entity in type.Entities.Where(e => e.SingleRow && id == 0))
+                {
+                    ((DynamicObjectCollection)bill[entity.Name]).Add(new DynamicObject(entity));
+                }
                 Fill(ctx, bill, item);
                 return bill;
             }).ToArray();
@@ -40,6 +45,14 @@ namespace Kingdee.BOS.App
                 if (value.ValueKind == JsonValueKind.Array)
                 {
                     var rows = (DynamicObjectCollection)obj[property.Name];
+                    if (rows.DynamicObjectType.SingleRow && rows.Count == 1)
+                    {
+                        foreach (JsonElement rowValue in value.EnumerateArray().Take(1))
+                        {
+                            Fill(ctx, rows[0], rowValue);
+                        }
+                        continue;
+                    }
                     var oldRows = rows.ToList();
                     rows.Clear();
                     foreach (JsonElement rowValue in value.EnumerateArray())

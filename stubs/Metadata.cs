@@ -97,6 +97,7 @@ namespace Kingdee.BOS.Core.Metadata
             foreach (XElement e in element.Elements("entity"))
             {
                 DynamicObjectType entity = ReadType(e, (string)e.Attribute("key"), "pk", (string)e.Attribute("fk"));
+                entity.SingleRow = (bool?)e.Attribute("single") ?? false;
                 type.Entities.Add(entity);
                 type.Properties[entity.Name] = entity;
             }

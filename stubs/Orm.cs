@@ -32,6 +32,8 @@ namespace Kingdee.BOS.Orm.Metadata.DataEntity
         public string ParentColumn { get; internal set; }
         public List<Field> Fields { get; } = new List<Field>();
         public List<DynamicObjectType> Entities { get; } = new List<DynamicObjectType>();
+        /// <summary>An entity of exactly one row.</summary>
+        public bool SingleRow { get; internal set; }
 
         /// <summary>The field that backs a property, P or P_Id for base data; null for Id and the rest.</summary>
         public Field GetFieldByProperty(string property)

@@ -13,7 +13,7 @@ namespace Crm.Tests
         {
             long m = ContractTests.Material(tracksBom);
             long id = Save("CRM_Contract", $$"""
-                {"BillNo": "HT001", "FHAVEENTRY": true, "FXContractNo": "XC001", "CRM_ContractFIN": [{}],
+                {"BillNo": "HT001", "FHAVEENTRY": true, "FXContractNo": "XC001",
                  "FCRMContractEntry": [{"Seq": 1, "MaterialId_Id": {{m}}, "Qty": 10, "SaleQty": 10, "RowId": "r1"},
                                        {"Seq": 2, "MaterialId_Id": {{m}}, "Qty": 5, "RowId": "r2"}]}
                 """);
@@ -68,7 +68,7 @@ namespace Crm.Tests
         }
 
         [Fact]
-        public void CancelPutsTheFlagsBackAndClearsTheChangeOrderNumber()
+        public void CancelPutsTheFlagsBackClearsTheChangeOrderNumberAndDropsTheSnapshotsOfItsVersion()
         {
             var contract = Contract();
             long change = Save("CRM_XContract", Change(contract, "001"));
@@ -78,6 +78,7 @@ namespace Crm.Tests
             Assert.Equal(new[] { "UnChange", "UnChange", "" }, Flags(contract.Id));
             Assert.Equal("", Row("T_CRM_CONTRACT", "FID", contract.Id)["FXCONTRACTNO"]);
             Assert.Equal("B", Row("T_CRM_XCONTRACT", "FID", change)["FCANCELSTATUS"]);
+            Assert.Empty(Versions(contract.Id));
         }
 
         [Fact]
@@ -104,7 +105,7 @@ namespace Crm.Tests
             Run("CRM_XContract", "Cancel", second);
             Assert.Equal(new[] { "Changed", "Changed", "" }, Flags(contract.Id));
             Run("CRM_XContract", "Delete", third);
-            Assert.Equal(new[] { "000:C", "001:A", "002:A" }, Versions(contract.Id));
+            Assert.Equal(new[] { "000:C", "001:A" }, Versions(contract.Id));
         }
     }
 }

@@ -90,8 +90,7 @@ namespace Crm.Tests
             long tracked = Material(true);
             long bom = Save("ENG_BOM", """{"Number": "BOM01"}""");
             string Contract(string bomId) => $$"""
-                {"FCRMContractEntry": [{"Seq": 1, "MaterialId_Id": {{tracked}}, "BomId_Id": {{bomId}}, "Qty": 1}],
-                 "CRM_ContractFIN": [{}]}
+                {"FCRMContractEntry": [{"Seq": 1, "MaterialId_Id": {{tracked}}, "BomId_Id": {{bomId}}, "Qty": 1}]}
                 """;
             Assert.True(Run("CRM_Contract", "Save", Bills("CRM_Contract", Contract("0")), null, user).IsSuccess);
 
@@ -107,12 +106,13 @@ namespace Crm.Tests
         public void AuditMarksTheCustomerAsTrading()
         {
             long customer = Save("BD_Customer", "{}");
-            long id = Save("CRM_Contract", $$"""{"FCUSTID_Id": {{customer}}, "CRM_ContractFIN": [{}]}""");
+            long id = Save("CRM_Contract", $$"""{"FCUSTID_Id": {{customer}}}""");
 
             Assert.True(Run("CRM_Contract", "Audit", id).IsSuccess);
 
             Assert.Equal(true, Row("T_BD_CUSTOMER", "FCUSTID", customer)["FISTRADE"]);
             Assert.Equal("C", Row("T_CRM_CONTRACT", "FID", id)["FDOCUMENTSTATUS"]);
+            Assert.Single(Rows("SELECT FENTRYID FROM T_CRM_CONTRACTFIN WHERE FID=$1", id));
         }
     }
 }

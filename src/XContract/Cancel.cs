@@ -49,7 +49,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                 listFIdEntryId.Add(new KeyValuePair<long, string>(masterId, versionNo));
 
                 // Version "001" is the first change, so the original "000" snapshot is listed as
-                // well. The list is not used further in this method.
+                // well.
                 if (StringUtils.EqualsIgnoreCase(versionNo, "001"))
                 {
                     listFIdEntryId.Add(new KeyValuePair<long, string>(masterId, "000"));
@@ -91,6 +91,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                 contractService.BatchUpdateXContractNo(this.Context, falsedic);
                 
             }
+            ClearSoChangeVersionData(this.Context, listFIdEntryId);
         }
         /// <summary>
         /// 清楚合同单的所有子版 和 当前版

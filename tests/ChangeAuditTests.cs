@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using Kingdee.BOS;
 using Kingdee.BOS.Core.DynamicForm;
@@ -42,8 +43,18 @@ namespace Crm.Tests
         public void AuditTakesTheChangeIntoEffectOnTheContract()
         {
             var (contract, change) = Prepared();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");  // a server whose calendar counts other years
 
-            IOperationResult result = Audit(change);
+            IOperationResult result;
+            try
+            {
+                result = Audit(change);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equal("单据编号为【XC001】的销售合同变更单，生效成功！", result.OperateResult.Single().Message);
             DataRow saved = Row("T_CRM_CONTRACT", "FID", contract.Id);

@@ -44,13 +44,15 @@ namespace Crm.Tests
         }
 
         [Fact]
-        public void SaveFlagsTheContractAndStoresTheOriginalAndTheChangedSnapshots()
+        public void SaveFlagsTheContractsAndStoresTheOriginalAndTheChangedSnapshots()
         {
             var contract = Contract();
+            var other = Contract();
 
-            Save("CRM_XContract", Change(contract, "001"));
+            Assert.True(Run("CRM_XContract", "Save", Bills("CRM_XContract", $"[{Change(contract, "001")}, {Change(other, "001")}]")).IsSuccess);
 
             Assert.Equal(new[] { "Changing", "Changing", "" }, Flags(contract.Id));
+            Assert.Equal(new[] { "Changing", "Changing", "" }, Flags(other.Id));
             Assert.Equal(new[] { "000:C", "001:A" }, Versions(contract.Id));
             Assert.Contains("\"Qty\":8", (string)Rows("SELECT FDATA FROM T_SCM_BILLCHANGEVERSIONS WHERE FOLDFID=$1 AND FVERSION='001'", contract.Id)[0][0]);
         }

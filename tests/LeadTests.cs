@@ -17,19 +17,23 @@ namespace Crm.Tests
         }
 
         [Fact]
-        public void SavingALeadMovesItsCountFromTheOldCampaignToTheNewOne()
+        public void SavingLeadsMovesTheirCountFromTheOldCampaignToTheNewOne()
         {
             var (a, wa) = Links();
             var (b, wb) = Links();
-            long lead = Save("CRM_Clue", $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}}""");
-            Assert.Equal(1, Count("T_CRM_MarketActivity", a));
+            string lead = $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}}""";
+            long first = Save("CRM_Clue", lead), second = Save("CRM_Clue", lead);
+            Assert.Equal(2, Count("T_CRM_MarketActivity", a));
 
-            Save("CRM_Clue", $$"""{"Id": {{lead}}, "FMARACTIVITYID_Id": {{b}}, "FWEIXINMARKETINGID_Id": {{wb}}}""");
+            Assert.True(Run("CRM_Clue", "Save", Bills("CRM_Clue", $$"""
+                [{"Id": {{first}}, "FMARACTIVITYID_Id": {{b}}, "FWEIXINMARKETINGID_Id": {{wb}}},
+                 {"Id": {{second}}, "FMARACTIVITYID_Id": {{b}}, "FWEIXINMARKETINGID_Id": {{wb}}}]
+                """)).IsSuccess);
 
             Assert.Equal(0, Count("T_CRM_MarketActivity", a));
-            Assert.Equal(1, Count("T_CRM_MarketActivity", b));
+            Assert.Equal(2, Count("T_CRM_MarketActivity", b));
             Assert.Equal(0, Count("T_CRM_WeiXinMarketing", wa));
-            Assert.Equal(1, Count("T_CRM_WeiXinMarketing", wb));
+            Assert.Equal(2, Count("T_CRM_WeiXinMarketing", wb));
         }
 
         [Fact]
@@ -38,9 +42,10 @@ namespace Crm.Tests
             var (a, wa) = Links();
             string lead = $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}}""";
             long first = Save("CRM_Clue", lead), second = Save("CRM_Clue", lead);
-            Assert.Equal(2, Count("T_CRM_MarketActivity", a));
+            Save("CRM_Clue", lead);
+            Assert.Equal(3, Count("T_CRM_MarketActivity", a));
 
-            Assert.True(Run("CRM_Clue", "Delete", first).IsSuccess);
+            Assert.True(Run("CRM_Clue", "Delete", first, second).IsSuccess);
 
             Assert.Equal(1, Count("T_CRM_MarketActivity", a));
             Assert.Equal(1, Count("T_CRM_WeiXinMarketing", wa));
@@ -67,13 +72,14 @@ namespace Crm.Tests
         }
 
         [Fact]
-        public void DeletingTheLastOpportunityLeavesNoCountAndNoAmounts()
+        public void DeletingTheLastOpportunitiesLeavesNoCountAndNoAmounts()
         {
             var (a, wa) = Links();
-            long opportunity = Save("CRM_Opportunity", $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}, "FESTIMATEINCOME": 100, "FWINAMOUNT": 40}""");
-            Assert.Equal(1, Count("T_CRM_MarketActivity", a, "FPOTENTIALOPPCOUNT"));
+            string opportunity = $$"""{"FMARACTIVITYID_Id": {{a}}, "FWEIXINMARKETINGID_Id": {{wa}}, "FESTIMATEINCOME": 100, "FWINAMOUNT": 40}""";
+            long first = Save("CRM_Opportunity", opportunity), second = Save("CRM_Opportunity", opportunity);
+            Assert.Equal(2, Count("T_CRM_MarketActivity", a, "FPOTENTIALOPPCOUNT"));
 
-            Assert.True(Run("CRM_Opportunity", "Delete", opportunity).IsSuccess);
+            Assert.True(Run("CRM_Opportunity", "Delete", first, second).IsSuccess);
 
             Assert.Equal(0, Count("T_CRM_MarketActivity", a, "FPOTENTIALOPPCOUNT"));
             Assert.Equal(DBNull.Value, Count("T_CRM_MarketActivity", a, "FFORCASTDEALAMOUNT"));

@@ -85,16 +85,16 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Clue
 
                 if (iMARACTIVITYID != 0)
                 {
-                    // Type 0 counts the campaign's leads other than this one, so the figure
-                    // already leaves out the lead being deleted.
+                    // Type 0 counts the campaign's leads other than those in sIDS, so the figure
+                    // already leaves out every lead being deleted.
                     SqlObject cmd = WriteBackHelper.GetWriteBackMarketActivityCommonSql(
-                        this.Context, iClueID, iMARACTIVITYID, 0);
+                        this.Context, sIDS, iMARACTIVITYID, 0);
                     lstCmd.Add(cmd);
                 }
                 if (iWEIXINMARKETINGID != 0)
                 {
                     SqlObject cmd = WriteBackHelper.GetWriteBackWXMarketingCommonSql(
-                                           this.Context, iClueID, iWEIXINMARKETINGID, 0);
+                                           this.Context, sIDS, iWEIXINMARKETINGID, 0);
                     lstCmd.Add(cmd);
                 }
             }

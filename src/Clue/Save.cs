@@ -78,18 +78,18 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Clue
                     continue;
                 }
 
-                // Type 0 leaves this lead out of the count; if the link is unchanged, the
-                // end-of-transaction pass counts it back in.
+                // Type 0 leaves the saved leads out of the count; where a link is unchanged, the
+                // end-of-transaction pass counts them back in.
                 if (iMARACTIVITYID != 0)
                 {
                     SqlObject cmd = WriteBackHelper.GetWriteBackMarketActivityCommonSql(
-                        this.Context, iClueID, iMARACTIVITYID, 0);
+                        this.Context, sIDS, iMARACTIVITYID, 0);
                     lstCmd.Add(cmd);
                 }
                 if (iWEIXINMARKETINGID != 0)
                 {
                     SqlObject cmd = WriteBackHelper.GetWriteBackWXMarketingCommonSql(
-                                           this.Context, iClueID, iWEIXINMARKETINGID, 0);
+                                           this.Context, sIDS, iWEIXINMARKETINGID, 0);
                     lstCmd.Add(cmd);
                 }
             }
@@ -130,13 +130,13 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Clue
                 if (iMARACTIVITYID != 0)
                 {
                     cmd = WriteBackHelper.GetWriteBackMarketActivityCommonSql(
-                        this.Context, 0, iMARACTIVITYID, 1);
+                        this.Context, "0", iMARACTIVITYID, 1);
                     lstCmd.Add(cmd);
                 }
                 if (iWEIXINMARKETINGID != 0)
                 {
                     cmd = WriteBackHelper.GetWriteBackWXMarketingCommonSql(
-                                           this.Context, 0, iWEIXINMARKETINGID, 1);
+                                           this.Context, "0", iWEIXINMARKETINGID, 1);
                     lstCmd.Add(cmd);
                 }
             }

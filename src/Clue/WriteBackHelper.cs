@@ -16,7 +16,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Clue
         /// </summary>
         public static SqlObject GetWriteBackMarketActivityCommonSql(
             Context ctx,
-            int iClueID,
+            string sClueIDs,
             int iMARACTIVITYID,
             int iType
             )
@@ -35,7 +35,7 @@ MERGE INTO T_CRM_MarketActivity SOUR USING
 )DEST ON (DEST.FMARACTIVITYID=SOUR.FID)
 WHEN MATCHED THEN 
 UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT       
-;", (iType == 0 ? " AND P.FID<>@FID " : ""));
+;", (iType == 0 ? " AND P.FID NOT IN (@FID) " : ""));
 
             List<SqlParam> lstPara = new List<SqlParam>();
 
@@ -44,14 +44,14 @@ UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT
 
             if (iType == 0)
             {
-                sp = new SqlParam("@FID", KDDbType.Int64, iClueID);
+                sp = new SqlParam("@FID", KDDbType.String, sClueIDs);
                 lstPara.Add(sp);
             }
 
             // The ids are written into the text as integers, so the parameters also built here end
             // up with no placeholders left in the SQL.
             sql = sql.Replace("@FMARACTIVITYID", iMARACTIVITYID.ToString())
-                .Replace("@FID", iClueID.ToString());
+                .Replace("@FID", sClueIDs);
             // The trailing semicolon is kept only for SQL Server; it is stripped for every other
             // database.
             if (ctx.DatabaseType != DatabaseType.MS_SQL_Server)
@@ -67,12 +67,12 @@ UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT
         /// </summary>
         public static SqlObject GetWriteBackWXMarketingCommonSql(
             Context ctx,
-            int iClueID,
+            string sClueIDs,
             int iWEIXINMARKETINGID,
             int iType
             )
         {
-            return GetSqlObject(ctx, iClueID, iWEIXINMARKETINGID, iType, "T_CRM_WeiXinMarketing", "FWEIXINMARKETINGID");
+            return GetSqlObject(ctx, sClueIDs, iWEIXINMARKETINGID, iType, "T_CRM_WeiXinMarketing", "FWEIXINMARKETINGID");
         }
         
         /// <summary>
@@ -81,7 +81,7 @@ UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT
         /// </summary>
         private static SqlObject GetSqlObject(
             Context ctx,
-            int iClueID,
+            string sClueIDs,
             int iSourID,
             int iType,
             string sourTableName,
@@ -100,7 +100,7 @@ MERGE {0} SOUR USING
 )DEST ON (DEST.{2}=SOUR.FID)
 WHEN MATCHED THEN  
 UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT     
-;", sourTableName, (iType == 0 ? " AND P.FID<>@FID " : ""), sourIDName);
+;", sourTableName, (iType == 0 ? " AND P.FID NOT IN (@FID) " : ""), sourIDName);
 
             List<SqlParam> lstPara = new List<SqlParam>();
 
@@ -109,7 +109,7 @@ UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT
 
             if (iType == 0)
             {
-                sp = new SqlParam("@FID", KDDbType.Int64, iClueID);
+                sp = new SqlParam("@FID", KDDbType.String, sClueIDs);
                 lstPara.Add(sp);
             }
 
@@ -117,7 +117,7 @@ UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT
             // inside "@FSOURID" anyway, but keeping each name free of the other avoids partial
             // replacement.
             sql = sql.Replace("@FSOURID", iSourID.ToString())
-                .Replace("@FID", iClueID.ToString());
+                .Replace("@FID", sClueIDs);
             if (ctx.DatabaseType != DatabaseType.MS_SQL_Server)
             {
                 sql = sql.Replace(";", "");

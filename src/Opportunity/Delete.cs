@@ -91,14 +91,14 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Opportunity
                 if (!iMAR.Equals(0))
                 {
                     //回写营销活动
-                    obj = WriteBackHelper.GetWriteBackMarketActivityCommonSql(this.Context, iID, iMAR, 0);
+                    obj = WriteBackHelper.GetWriteBackMarketActivityCommonSql(this.Context, sIds, iMAR, 0);
                     lstSql.Add(obj);
                 }
 
                 if (!iWX.Equals(0))
                 {
                     //回写微营销
-                    obj = WriteBackHelper.GetWriteBackWXMarketingCommonSql(this.Context, iID, iWX, 0);
+                    obj = WriteBackHelper.GetWriteBackWXMarketingCommonSql(this.Context, sIds, iWX, 0);
                     lstSql.Add(obj);
                 }
                 

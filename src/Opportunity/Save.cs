@@ -89,7 +89,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Opportunity
                 if (!iMAR.Equals(0))
                 {
                     //回写营销活动
-                   obj = WriteBackHelper.GetWriteBackMarketActivityCommonSql(this.Context, iID, iMAR, 0);
+                   obj = WriteBackHelper.GetWriteBackMarketActivityCommonSql(this.Context, sIds, iMAR, 0);
                   lstSql.Add(obj);
 
                  }
@@ -98,7 +98,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Opportunity
                 {
 
                     //回写微营销
-                    obj = WriteBackHelper.GetWriteBackWXMarketingCommonSql(this.Context, iID, iWX, 0);
+                    obj = WriteBackHelper.GetWriteBackWXMarketingCommonSql(this.Context, sIds, iWX, 0);
                         lstSql.Add(obj);
                 }
                 
@@ -142,7 +142,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Opportunity
                 {
                     //回写营销活动
 
-                    obj = WriteBackHelper.GetWriteBackMarketActivityCommonSql(this.Context, 0, iMARACTIVITYID, 1);
+                    obj = WriteBackHelper.GetWriteBackMarketActivityCommonSql(this.Context, "0", iMARACTIVITYID, 1);
 
 
                   lstSql.Add(obj);
@@ -155,7 +155,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Opportunity
                 {
 
                     //回写微营销
-                    obj = WriteBackHelper.GetWriteBackWXMarketingCommonSql(this.Context, 0, iWXMARKETINGID, 1);
+                    obj = WriteBackHelper.GetWriteBackWXMarketingCommonSql(this.Context, "0", iWXMARKETINGID, 1);
                         lstSql.Add(obj);
                 }               
 
@@ -182,10 +182,10 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Opportunity
         /// 回写营销活动
         /// </summary>
         /// <param name="ctx">上下文</param>
-        /// <param name="iOppID">商机ID</param>
+        /// <param name="sOppIDs">商机ID列表（逗号分隔）</param>
         /// <param name="iMARACTIVITYID">营销活动ID</param>
         /// <param name="iType">类型0：商机列表删除或者失效 1 商机保存或者删除</param>
-        public static SqlObject GetWriteBackMarketActivityCommonSql(Context ctx, int iOppID, int iMARACTIVITYID,  int iType)
+        public static SqlObject GetWriteBackMarketActivityCommonSql(Context ctx, string sOppIDs, int iMARACTIVITYID,  int iType)
         {
             // MERGE updates only an activity row that exists. The aggregate always returns one
             // row, so with no matching opportunities the count becomes 0. SUM over no rows yields
@@ -199,7 +199,7 @@ MERGE INTO T_CRM_MarketActivity SOUR USING
     ,SUM(FESTIMATEINCOME) AS FESTIMATEINCOME
     ,SUM(FWINAMOUNT) AS FWINAMOUNT
     FROM T_CRM_OPPORTUNITY P
-	WHERE P.FMARACTIVITYID=@FMARACTIVITYID {(iType==0 ? " AND P.FID<>@FID ":"")}
+	WHERE P.FMARACTIVITYID=@FMARACTIVITYID {(iType==0 ? " AND P.FID NOT IN (@FID) ":"")}
 )DEST ON (DEST.FMARACTIVITYID=SOUR.FID)
 WHEN MATCHED THEN 
 UPDATE SET SOUR.FPOTENTIALOPPCOUNT=DEST.FCOUNT
@@ -213,13 +213,13 @@ UPDATE SET SOUR.FPOTENTIALOPPCOUNT=DEST.FCOUNT
             // @FID is bound only when the exclusion clause is present (type 0).
             if(iType==0)
             {
-                param = new SqlParam("@FID", KDDbType.Int64, iOppID);
+                param = new SqlParam("@FID", KDDbType.String, sOppIDs);
                 parameter.Add(param);
             }
            
             // The placeholders are also replaced with literal integers in the SQL text, so the
             // statement runs with the values inlined.
-            sql= sql.Replace("@FMARACTIVITYID", iMARACTIVITYID.ToString()).Replace("@FID", iOppID.ToString());
+            sql= sql.Replace("@FMARACTIVITYID", iMARACTIVITYID.ToString()).Replace("@FID", sOppIDs);
             //不等于ORACLE则去掉分号
             if (ctx.DatabaseType != DatabaseType.Oracle)
             {
@@ -237,19 +237,19 @@ UPDATE SET SOUR.FPOTENTIALOPPCOUNT=DEST.FCOUNT
         /// 回写微营销
         /// </summary>
         /// <param name="ctx">上下文</param>
-        /// <param name="iOppID">商机ID</param>
+        /// <param name="sOppIDs">商机ID列表（逗号分隔）</param>
         /// <param name="iWXMARKETINGID">微营销ID</param>
         /// <param name="iType">类型0：商机列表删除或者失效 1 商机保存或者删除</param>
-        public static SqlObject GetWriteBackWXMarketingCommonSql(Context ctx, int iOppID, int iWXMARKETINGID,  int iType)
+        public static SqlObject GetWriteBackWXMarketingCommonSql(Context ctx, string sOppIDs, int iWXMARKETINGID,  int iType)
         {
-            return GetSqlObject(ctx, iOppID, iWXMARKETINGID, iType, "T_CRM_WeiXinMarketing", "FWEIXINMARKETINGID");
+            return GetSqlObject(ctx, sOppIDs, iWXMARKETINGID, iType, "T_CRM_WeiXinMarketing", "FWEIXINMARKETINGID");
         }
 
         /// <summary>
         /// This is a generic form of the marketing-activity MERGE. SourIDName must be both the
         /// opportunity column that holds the link and the alias compared against the target's FID.
         /// </summary>
-        private static SqlObject GetSqlObject(Context ctx, int iOppID, int iSourID,  int iType, string SourTableName,string SourIDName)
+        private static SqlObject GetSqlObject(Context ctx, string sOppIDs, int iSourID,  int iType, string SourTableName,string SourIDName)
         {
             //优化后的公共SQL
             string sql =string.Format(@"/*dialect*/
@@ -267,18 +267,18 @@ WHEN MATCHED THEN
 UPDATE SET SOUR.FPOTENTIALOPPCOUNT=DEST.FCOUNT
           ,SOUR.FFORCASTDEALAMOUNT=DEST.FESTIMATEINCOME
           ,SOUR.FACTDEALAMOUNT=DEST.FWINAMOUNT
-;", SourTableName,iType == 0 ? " AND P.FID<>@FID " : "", SourIDName);
+;", SourTableName,iType == 0 ? " AND P.FID NOT IN (@FID) " : "", SourIDName);
             List<SqlParam> parameter = new List<SqlParam>();
 
             SqlParam param = new SqlParam("@SourID", KDDbType.Int32, iSourID);
             parameter.Add(param);
             if (iType == 0)
             {
-                param = new SqlParam("@FID", KDDbType.Int64, iOppID);
+                param = new SqlParam("@FID", KDDbType.String, sOppIDs);
                 parameter.Add(param);
             }
              // Values are inlined into the text the same way as in the marketing-activity version.
-             sql= sql.Replace("@SourID", iSourID.ToString()).Replace("@FID", iOppID.ToString()) ;
+             sql= sql.Replace("@SourID", iSourID.ToString()).Replace("@FID", sOppIDs) ;
             if(ctx.DatabaseType!= DatabaseType.Oracle)
             {
                 sql= sql.Replace(";", "");

@@ -558,7 +558,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
             }
 
             string sql = string.Format(@"UPDATE {0} SET FIsActive='B',FActiveDate=TO_DATE('{1}','YYYY-MM-DD HH24:MI:SS'),FActiverId={2} WHERE FID IN ({3})",
-                    new object[] { "T_CRM_XCONTRACT", timeService.GetSystemDateTime(ctx).ToString("yyyy-MM-dd HH:mm:ss"), ctx.UserId, string.Join<long>(",", billPkIds) });
+                    new object[] { "T_CRM_XCONTRACT", timeService.GetSystemDateTime(ctx).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture), ctx.UserId, string.Join<long>(",", billPkIds) });
             DBUtils.Execute(ctx, sql);
         }
 

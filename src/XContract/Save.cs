@@ -23,9 +23,9 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
     public class Save : AbstractContractXOprerationServicePlugIn
     {
         /// <summary>
-        /// 保存前的单据状态
+        /// 保存前的单据状态（按单据）
         /// </summary>
-        private string _previousStatus = "";
+        private Dictionary<DynamicObject, string> _previousStatus = new Dictionary<DynamicObject, string>();
         /// <summary>
         /// 在操作事务开始时，记录保存前的单据状态
         /// </summary>
@@ -33,9 +33,10 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
         public override void BeginOperationTransaction(BeginOperationTransactionArgs e)
         {
             base.BeginOperationTransaction(e);
-            // Only the first entity's status is recorded, and that one value is later used for
-            // every entity when deciding whether this is a first save.
-            _previousStatus = Convert.ToString(e.DataEntitys[0]["FDocumentStatus"]);
+            foreach (DynamicObject dataEntity in e.DataEntitys)
+            {
+                _previousStatus[dataEntity] = Convert.ToString(dataEntity["FDocumentStatus"]);
+            }
         }
         /// <summary>
         /// 在操作提交完成之后
@@ -49,17 +50,14 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
             }
             // Status "C" skips the Changing flag. Every other status marks the contract as being
             // changed.
-            if (!Convert.ToString(e.DataEntitys[0]["FDocumentStatus"]).Equals("C"))
+            foreach (DynamicObject dataEntity in e.DataEntitys)
             {
 
                 List<long> xc_lstEntryId = new List<long>();
                 long entryId = 0;
                 long masterId = 0;
-                foreach (DynamicObject dataEntity in e.DataEntitys)
+                if (!Convert.ToString(dataEntity["FDocumentStatus"]).Equals("C"))
                 {
-                    // masterId is overwritten on every pass, so after the loop it holds the last
-                    // entity's contract id. The entry ids from all entities are still collected
-                    // together.
                     masterId = Convert.ToInt64(dataEntity["PKIDX"]);
 
                     DynamicObjectCollection entryColl = dataEntity["FCRMContractEntry"] as DynamicObjectCollection;
@@ -71,11 +69,10 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                             xc_lstEntryId.Add(entryId);
                         }
                     }
-                }
 
-                // Called once after the loop. It uses the last masterId together with the pooled
-                // entry ids.
-                ChangeOrderBillChangeFlag(masterId, xc_lstEntryId, PurchaseOrderChangeFlagEnum.ChangeFlag.Changing);
+                    // Each contract is flagged with its own change order's entry ids.
+                    ChangeOrderBillChangeFlag(masterId, xc_lstEntryId, PurchaseOrderChangeFlagEnum.ChangeFlag.Changing);
+                }
             }
 
             //生效合同明细及总表逻辑暂时相同，都存入版本表，变更前保存单据信息，变更后保存单据信息
@@ -118,7 +115,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                 changeHandler.SetNewDataFromOriginalData(changeHandler.BaseOrderData, changeHandler.changeOrderData, true, changeHandler.LstNotFields);//变更后更新至变更单中的合同数据
                 // A first save is either a new object, or a record loaded from the database that
                 // moved from status "Z" to "A".
-                bool isFirstNewSave = dataEntity.DataEntityState.FromDatabase == false || dataEntity.DataEntityState.FromDatabase == true && _previousStatus == "Z" && Convert.ToString(dataEntity["FDocumentStatus"]) == "A";//是否为首次新增保存
+                bool isFirstNewSave = dataEntity.DataEntityState.FromDatabase == false || dataEntity.DataEntityState.FromDatabase == true && _previousStatus[dataEntity] == "Z" && Convert.ToString(dataEntity["FDocumentStatus"]) == "A";//是否为首次新增保存
                 DoOrderChangeVersionDataSave(changeHandler, beforeChangeSOColl[0], isFirstNewSave);
 
             }

@@ -97,8 +97,8 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                     id = Convert.ToInt64(item["Id"]);
                     FormMetadata changeMeta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(this.Context, "CRM_XContract");
                     DynamicObject[] saleOrder = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>().Load(this.Context, new object[] { id }, changeMeta.BusinessInfo.GetDynamicObjectType());
-                    // If the change order cannot be loaded, or its contract cannot be loaded (line
-                    // 124), it is skipped silently.
+                    // If the change order cannot be loaded, or its contract cannot be loaded, it is
+                    // skipped silently.
                     if (saleOrder != null && saleOrder.Any())
                     {
                         salOrderId = Convert.ToInt64(saleOrder[0]["PKIDX"]);
@@ -106,7 +106,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                         {
                             // Entry ids are read before the contract is saved, so credit data can
                             // later be rebuilt against the rows the contract had before the
-                            // change. The check on line 114 reads them only the first time a
+                            // change. The key check above reads them only the first time a
                             // contract id appears in this batch. A later change to the same
                             // contract reuses that first, pre-change snapshot.
                             List<long> entryids = GetOldContractEntryIdsByBillId(this.Context, salOrderId);
@@ -222,7 +222,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                             if (para_IsUseCreditCtl)
                             {
                                 List<long> oldEntryIds = new List<long>();
-                                // Uses the pre-change entry ids captured on line 116, so credit
+                                // Uses the pre-change entry ids captured before the save, so credit
                                 // can be rebuilt for rows the change removed as well as rows it
                                 // added.
                                 keyValuePairs.TryGetValue(salOrderId, out oldEntryIds);

@@ -91,11 +91,11 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Contract
                         {
                             if (fHaveEntry)
                             {
-                                jsamount = Convert.ToDecimal(((DynamicObjectCollection)row.DataEntity["CRM_ContractFIN"])[0]["FBILLALLAMOUNT"]);
+                                jsamount = Convert.ToDecimal(dycT[0]["FBILLALLAMOUNT"]);
                             }
                             else
                             {
-                                jsamount = Convert.ToDecimal(((DynamicObjectCollection)row.DataEntity["CRM_ContractFIN"])[0]["FCONTRACTAMOUNT"]);
+                                jsamount = Convert.ToDecimal(dycT[0]["FCONTRACTAMOUNT"]);
                             }
                         }
 

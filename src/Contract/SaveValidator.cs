@@ -48,11 +48,11 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Contract
                 {
                     if (fHaveEntry)
                     {
-                        dBillAllAmount = Convert.ToDecimal(((DynamicObjectCollection)item["CRM_ContractFIN"])[0]["FBillAllAmount"]);
+                        dBillAllAmount = Convert.ToDecimal(dycT[0]["FBillAllAmount"]);
                     }
                     else
                     {
-                        dBillAllAmount = Convert.ToDecimal(((DynamicObjectCollection)item["CRM_ContractFIN"])[0]["FCONTRACTAMOUNT"]);
+                        dBillAllAmount = Convert.ToDecimal(dycT[0]["FCONTRACTAMOUNT"]);
                     }
                 }
 
@@ -64,58 +64,57 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Contract
 
                 #region 整单收款计划中的物料行应收比例之和不能大于100% 重新增加校验（20191113）
                 // Like the save plugin, this requires at least one CRM_ContractFIN row.
-                DynamicObject rieMothedObj = ((DynamicObjectCollection)item["CRM_ContractFIN"])[0]["FRECCONDITIONID"] as DynamicObject;
-                bool isOne = rieMothedObj != null && Convert.ToInt16(rieMothedObj["RECMETHOD"]) == 3;
+                DynamicObject recConditionObj = ((DynamicObjectCollection)item["CRM_ContractFIN"])[0]["FRECCONDITIONID"] as DynamicObject;
+                bool isOne = recConditionObj != null && Convert.ToInt16(recConditionObj["RECMETHOD"]) == 3;
 
                 if (isOne)
                 {
-                    Dictionary<int, decimal> rieMaterial = new Dictionary<int, decimal>();
-                    DynamicObjectCollection otherMaterial= (DynamicObjectCollection)item["FContractPlan"];
+                    Dictionary<int, decimal> materialRatios = new Dictionary<int, decimal>();
 
                     int iSeq = 0;
                     long materialID = 0;
                     decimal ratiodecimal = 0.0M;
-                    bool colorRed = false;
+                    bool hasOverRatio = false;
 
                     StringBuilder sb = new StringBuilder(ResManager.LoadKDString("序号为 ", "005129000022120", SubSystemType.SCM));
-                    foreach (var otheritem in otherMaterial)
+                    foreach (var planEntry in planEntrys)
                     {
                       
 
                         // Ratios are summed per MaterialSeq because one material line can be split
                         // across several plan rows. For example, rows at 60 and 50 for seq 2 give
                         // 110 and fail.
-                        iSeq = otheritem["MaterialSeq"] == null ? 0 : Convert.ToInt32(otheritem["MaterialSeq"]);
-                        materialID= otheritem["PlanMaterialId_Id"] == null ? 0 : Convert.ToInt64(otheritem["PlanMaterialId_Id"]);
+                        iSeq = planEntry["MaterialSeq"] == null ? 0 : Convert.ToInt32(planEntry["MaterialSeq"]);
+                        materialID= planEntry["PlanMaterialId_Id"] == null ? 0 : Convert.ToInt64(planEntry["PlanMaterialId_Id"]);
 
                         // Rows missing either a sequence or a material do not count toward any
                         // line's total.
                         if (iSeq != 0&&materialID!=0)
                         {
-                            ratiodecimal =Convert.ToDecimal(otheritem["FRECADVANCERATE"]);
+                            ratiodecimal =Convert.ToDecimal(planEntry["FRECADVANCERATE"]);
 
-                            if (rieMaterial.Keys.Contains(iSeq))
+                            if (materialRatios.Keys.Contains(iSeq))
                             {
-                                rieMaterial[iSeq] = rieMaterial[iSeq] + ratiodecimal;
+                                materialRatios[iSeq] = materialRatios[iSeq] + ratiodecimal;
                             }
                             else
                             {
-                                rieMaterial.Add(iSeq, ratiodecimal);
+                                materialRatios.Add(iSeq, ratiodecimal);
                             }
                         }
                     }
                    
                     // The sums are reordered by seq so the error lists the offending sequences in
                     // ascending order.
-                    rieMaterial= rieMaterial.OrderBy(p => p.Key).ToDictionary(v => v.Key, v => v.Value);
-                    foreach (var sort in rieMaterial.Keys)
+                    materialRatios= materialRatios.OrderBy(p => p.Key).ToDictionary(v => v.Key, v => v.Value);
+                    foreach (var sort in materialRatios.Keys)
                     {
                         // A total of exactly 100 is allowed; only totals strictly above 100 are
                         // reported.
-                        if (rieMaterial[sort]>100.0M)
+                        if (materialRatios[sort]>100.0M)
                         {
                             sb.Append(sort.ToString() + ",");
-                            colorRed = true;
+                            hasOverRatio = true;
                         }
                     }
 
@@ -124,7 +123,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.Contract
                     sb.Append(ResManager.LoadKDString(" 的物料行在收款计划中应收比例超过100%，请检查！", "005129000022121", SubSystemType.SCM));
 
 
-                    if (colorRed)
+                    if (hasOverRatio)
                     {
                         // One error is raised per contract and lists every sequence over 100%.
                         validateContext.AddError(null, new ValidationErrorInfo("FRecAdvanceRate", billId.ToString(), item.DataEntityIndex, item.RowIndex, "FContractPlan", sb.ToString()));

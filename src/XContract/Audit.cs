@@ -96,12 +96,12 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
 
                     id = Convert.ToInt64(item["Id"]);
                     FormMetadata changeMeta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(this.Context, "CRM_XContract");
-                    DynamicObject[] saleOrder = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>().Load(this.Context, new object[] { id }, changeMeta.BusinessInfo.GetDynamicObjectType());
+                    DynamicObject[] changeOrders = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>().Load(this.Context, new object[] { id }, changeMeta.BusinessInfo.GetDynamicObjectType());
                     // If the change order cannot be loaded, or its contract cannot be loaded, it is
                     // skipped silently.
-                    if (saleOrder != null && saleOrder.Any())
+                    if (changeOrders != null && changeOrders.Any())
                     {
-                        salOrderId = Convert.ToInt64(saleOrder[0]["PKIDX"]);
+                        salOrderId = Convert.ToInt64(changeOrders[0]["PKIDX"]);
                         if (!keyValuePairs.ContainsKey(salOrderId))
                         {
                             // Entry ids are read before the contract is saved, so credit data can
@@ -114,9 +114,9 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                         }
 
                         ContractChangeHandler changeHandler = new ContractChangeHandler(this.Context);
-                        FormMetadata orderChangeMeta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(this.Context, "CRM_Contract");
-                        changeHandler.orderBusinessInfo = orderChangeMeta.BusinessInfo;
-                        DynamicObject[] orderinfo = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>().Load(this.Context, new object[] { salOrderId }, orderChangeMeta.BusinessInfo.GetDynamicObjectType());
+                        FormMetadata contractMeta = (FormMetadata)Kingdee.BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(this.Context, "CRM_Contract");
+                        changeHandler.orderBusinessInfo = contractMeta.BusinessInfo;
+                        DynamicObject[] orderinfo = Kingdee.BOS.App.ServiceHelper.GetService<IViewService>().Load(this.Context, new object[] { salOrderId }, contractMeta.BusinessInfo.GetDynamicObjectType());
                         if (orderinfo != null && orderinfo.Any())
                         {
                             changeHandler.LstNotFields = GetTakeEffectNotWriteBackFields(changeMeta);
@@ -124,7 +124,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                             // and version steps then work on this copy, not on the instance
                             // returned by the view service.
                             changeHandler.BaseOrderData = ObjectUtils.CreateCopy(orderinfo[0]) as DynamicObject;
-                            changeHandler.changeOrderData = saleOrder[0];
+                            changeHandler.changeOrderData = changeOrders[0];
                             changeHandler.para_IsUseTaxCombination = para_IsUseTaxCombination;
                             changeHandler.SetCommonVarValue();
                             // Writes the change order's values onto the contract copy. Fields
@@ -433,15 +433,15 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                 long srcEntryId = Convert.ToInt64(item["EntryInterID"]);
                 if (srcEntryId > 0)
                 {
-                    DynamicObject fsourceEntryId = changeEntryCol.Where(obj => Convert.ToInt64(obj["Id"]) == srcEntryId).FirstOrDefault();
+                    DynamicObject sourceEntry = changeEntryCol.Where(obj => Convert.ToInt64(obj["Id"]) == srcEntryId).FirstOrDefault();
                     // A change row's PKIDX holds the contract entry it came from. If it is zero,
                     // the row was added by the change. Such a row is matched to the saved contract
                     // entry by RowId, which only works because the contract was saved first.
-                    item["EntryInterID"] = Convert.ToInt64(fsourceEntryId["PKIDX"]);
-                    var ffromEntryId = Convert.ToInt64(fsourceEntryId["PKIDX"]);
+                    item["EntryInterID"] = Convert.ToInt64(sourceEntry["PKIDX"]);
+                    var ffromEntryId = Convert.ToInt64(sourceEntry["PKIDX"]);
                     if (ffromEntryId == 0)
                     {
-                        DynamicObject dest = baseEntryCol.FirstOrDefault(x => ((x["RowId"] as string) == (fsourceEntryId["RowId"] as string)));
+                        DynamicObject dest = baseEntryCol.FirstOrDefault(x => ((x["RowId"] as string) == (sourceEntry["RowId"] as string)));
                         if (dest != null)
                         {
                             ffromEntryId = Convert.ToInt64(dest["Id"]);
@@ -462,8 +462,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
             if (opResult.IsSuccess) { return; }
             // A failed attachment save throws, so the user is told to re-attach by hand.
             string msg = ResManager.LoadKDString("变更单所属附件变更失败！请手动保存！", "004103000037356", SubSystemType.CRM);
-            var expn = new KDException("", msg);
-            throw expn;
+            throw new KDException("", msg);
         }
         private bool IsCarryAttachment(DynamicObject item, string baseBillType)
         {

@@ -41,7 +41,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
             string versionNo = "";
             long masterId = 0;
             List<KeyValuePair<long, string>> listFIdEntryId = new List<KeyValuePair<long, string>>();
-            Dictionary<long, string> falsedic = new Dictionary<long, string>();
+            Dictionary<long, string> changeOrderNos = new Dictionary<long, string>();
             foreach (DynamicObject dataEntity in e.DataEntitys)
             {
                 versionNo = Convert.ToString(dataEntity["VersionNo"]);
@@ -80,15 +80,14 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                 // The dictionary keeps growing across the loop, and the call below receives every
                 // order gathered so far on each pass. The key check stops duplicate ids from
                 // throwing.
-                if (!falsedic.ContainsKey(fid))
+                if (!changeOrderNos.ContainsKey(fid))
                 {
-                    falsedic.Add(fid, orderNo);
+                    changeOrderNos.Add(fid, orderNo);
                 }
                 
                     //订单变更后，变更前订单编号清空
-                IContractService contractService;
-                contractService = Contracts.ServiceFactory.GetContractService(this.Context);
-                contractService.BatchUpdateXContractNo(this.Context, falsedic);
+                IContractService contractService = Contracts.ServiceFactory.GetContractService(this.Context);
+                contractService.BatchUpdateXContractNo(this.Context, changeOrderNos);
                 
             }
             ClearSoChangeVersionData(this.Context, listFIdEntryId);

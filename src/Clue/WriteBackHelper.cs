@@ -113,9 +113,7 @@ UPDATE SET SOUR.FPOTENTIALCLUECOUNT=DEST.FCOUNT
                 lstPara.Add(sp);
             }
 
-            // Replacing @FSOURID before @FID matters: in the other order "@FID" would not match
-            // inside "@FSOURID" anyway, but keeping each name free of the other avoids partial
-            // replacement.
+            // The values are written into the text, as in the campaign version.
             sql = sql.Replace("@FSOURID", iSourID.ToString())
                 .Replace("@FID", sClueIDs);
             if (ctx.DatabaseType != DatabaseType.MS_SQL_Server)

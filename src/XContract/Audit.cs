@@ -71,7 +71,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
 
             #endregion
 
-            Dictionary<long, List<long>> keyValuePairs = new Dictionary<long, List<long>>();
+            Dictionary<long, List<long>> oldEntryIdsByContract = new Dictionary<long, List<long>>();
             foreach (DynamicObject item in e.DataEntitys)
             {
                 billNo = Convert.ToString(item["BillNo"]);
@@ -102,7 +102,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                     if (changeOrders != null && changeOrders.Any())
                     {
                         salOrderId = Convert.ToInt64(changeOrders[0]["PKIDX"]);
-                        if (!keyValuePairs.ContainsKey(salOrderId))
+                        if (!oldEntryIdsByContract.ContainsKey(salOrderId))
                         {
                             // Entry ids are read before the contract is saved, so credit data can
                             // later be rebuilt against the rows the contract had before the
@@ -110,7 +110,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                             // contract id appears in this batch. A later change to the same
                             // contract reuses that first, pre-change snapshot.
                             List<long> entryids = GetOldContractEntryIdsByBillId(this.Context, salOrderId);
-                            keyValuePairs.Add(salOrderId, entryids);
+                            oldEntryIdsByContract.Add(salOrderId, entryids);
                         }
 
                         ContractChangeHandler changeHandler = new ContractChangeHandler(this.Context);
@@ -225,7 +225,7 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                                 // Uses the pre-change entry ids captured before the save, so credit
                                 // can be rebuilt for rows the change removed as well as rows it
                                 // added.
-                                keyValuePairs.TryGetValue(salOrderId, out oldEntryIds);
+                                oldEntryIdsByContract.TryGetValue(salOrderId, out oldEntryIds);
                                 scmCREService.ReBuildCreditDataByBill(Context, "CRM_Contract", salOrderId, oldEntryIds);
                             }
 

@@ -84,11 +84,9 @@ namespace Kingdee.K3.CRM.OPP.APP.ServicePlugIn.XContract
                 isUseTaxCombination = Convert.ToBoolean(obj);
             }
 
-            long interID = 0;
             long mid = 0;
             foreach (var dataEntity in e.DataEntitys)
             {
-                interID = Convert.ToInt64(dataEntity["Id"]);
                 mid = Convert.ToInt64(dataEntity["PKIDX"]);
                 ContractChangeHandler changeHandler = new ContractChangeHandler(this.Context);
                 var formMetadata = (FormMetadata)BOS.App.ServiceHelper.GetService<IMetaDataService>().Load(this.Context, "CRM_Contract");
